@@ -91,27 +91,31 @@ public static class UpdateService
         if (File.Exists(novaVerPath))
             novaVer = JsonSerializer.Deserialize<VersionInfo>(File.ReadAllText(novaVerPath))?.Versao ?? "(?)";
 
+        // A pasta de instalação é lida uma vez, antes do backup: depois dele nenhum bundle existe
+        // e Paths responderia o padrão (Program Files).
+        var plugins = Paths.ApplicationPlugins;
+        var bundle = Path.Combine(plugins, Paths.BundleNome);
         string? backup = null;
-        if (Directory.Exists(Paths.BundleInstalado))
+        if (Directory.Exists(bundle))
         {
-            backup = Paths.BundleInstalado + ".bak_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            backup = bundle + ".bak_" + DateTime.Now.ToString("yyyyMMddHHmmss");
             log("Fazendo backup da versão atual…");
-            Directory.Move(Paths.BundleInstalado, backup);
+            Directory.Move(bundle, backup);
         }
 
         try
         {
             log("Instalando a nova versão…");
-            Directory.CreateDirectory(Paths.ApplicationPlugins);
-            CopiarPasta(bundleOrigem, Paths.BundleInstalado);
+            Directory.CreateDirectory(plugins);
+            CopiarPasta(bundleOrigem, bundle);
         }
         catch
         {
             // restaura o backup
             if (backup != null)
             {
-                if (Directory.Exists(Paths.BundleInstalado)) Directory.Delete(Paths.BundleInstalado, recursive: true);
-                Directory.Move(backup, Paths.BundleInstalado);
+                if (Directory.Exists(bundle)) Directory.Delete(bundle, recursive: true);
+                Directory.Move(backup, bundle);
                 log("Falha ao instalar — versão anterior restaurada.");
             }
             throw;
