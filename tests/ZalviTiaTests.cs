@@ -117,6 +117,8 @@ public class ZalviTiaTests
         Assert.Equal("1.9.0", Installed.LerVersao()?.Versao);
 
         manifesto.Sha256Pacote = Convert.ToHexString(SHA256.HashData(pacote));
+        // O nome do pacote vale só como nome de arquivo, dentro da pasta do download.
+        manifesto.ArquivoPacote = "1.10.0/p.argoupd";
         Assert.Equal("1.10.0", await UpdateService.BaixarEAplicarAsync(manifesto, _ => { }));
         Assert.Contains("1.10.0", File.ReadAllText(Path.Combine(amb.Bundle, "version.json")));
         Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(amb.Bundle)!));

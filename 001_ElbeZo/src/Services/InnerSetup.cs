@@ -77,14 +77,21 @@ public static class InnerSetup
             CreateNoWindow = true,
         };
 
-        var proc = Process.Start(psi)!;
-        await proc.WaitForExitAsync();
+        int codigo;
+        try
+        {
+            using var proc = Process.Start(psi)!;
+            await proc.WaitForExitAsync();
+            codigo = proc.ExitCode;
+        }
+        finally
+        {
+            // Deleted only after the process exits, since a running exe cannot be removed, and
+            // also when the start fails. A failed delete is ignored.
+            try { File.Delete(inner); } catch { }
+        }
 
-        // Deleted only after the process exits, since a running exe cannot be removed. A failed
-        // delete is ignored.
-        try { File.Delete(inner); } catch { }
-
-        log(proc.ExitCode == 0 ? "Componentes instalados." : $"Setup interno retornou código {proc.ExitCode}.");
-        return proc.ExitCode;
+        log(codigo == 0 ? "Componentes instalados." : $"Setup interno retornou código {codigo}.");
+        return codigo;
     }
 }

@@ -56,17 +56,26 @@ public static class UpdateService
 
         var dir = Path.Combine(Path.GetTempPath(), "DravonexUpd_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        var destino = Path.Combine(dir, manifest.ArquivoPacote.Length > 0 ? manifest.ArquivoPacote : "pacote.argoupd");
+        // Do nome do pacote vale só o nome do arquivo: o download fica sempre dentro de dir.
+        var nome = Path.GetFileName(manifest.ArquivoPacote);
+        var destino = Path.Combine(dir, nome.Length > 0 ? nome : "pacote.argoupd");
 
-        log($"Baixando {manifest.UrlPacote}…");
-        var bytes = await _http.GetByteArrayAsync(manifest.UrlPacote);
-        await File.WriteAllBytesAsync(destino, bytes);
+        try
+        {
+            log($"Baixando {manifest.UrlPacote}…");
+            var bytes = await _http.GetByteArrayAsync(manifest.UrlPacote);
+            await File.WriteAllBytesAsync(destino, bytes);
 
-        if (!string.Equals(Sha256(destino), manifest.Sha256Pacote.Trim(), StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException("Hash do pacote não confere — download corrompido ou adulterado.");
-        log("Hash SHA-256 conferido.");
+            if (!string.Equals(Sha256(destino), manifest.Sha256Pacote.Trim(), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("Hash do pacote não confere — download corrompido ou adulterado.");
+            log("Hash SHA-256 conferido.");
 
-        return AplicarPacote(destino, log);
+            return AplicarPacote(destino, log);
+        }
+        finally
+        {
+            try { Directory.Delete(dir, recursive: true); } catch { }
+        }
     }
 
     /// <summary>
@@ -79,56 +88,63 @@ public static class UpdateService
 
         var dir = Path.Combine(Path.GetTempPath(), "DravonexApply_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        log("Extraindo o pacote…");
-        ZipFile.ExtractToDirectory(argoupd, dir, overwriteFiles: true);
-
-        var bundleOrigem = Path.Combine(dir, "ProjetoEletrico.bundle");
-        if (!Directory.Exists(bundleOrigem))
-            throw new InvalidOperationException("O pacote não contém a pasta ProjetoEletrico.bundle.");
-
-        var novaVerPath = Path.Combine(bundleOrigem, "version.json");
-        string novaVer = "(?)";
-        if (File.Exists(novaVerPath))
-            novaVer = JsonSerializer.Deserialize<VersionInfo>(File.ReadAllText(novaVerPath))?.Versao ?? "(?)";
-
-        // A pasta de instalação é lida uma vez, antes do backup: depois dele nenhum bundle existe
-        // e Paths responderia o padrão (Program Files).
-        var plugins = Paths.ApplicationPlugins;
-        var bundle = Path.Combine(plugins, Paths.BundleNome);
-        string? backup = null;
-        if (Directory.Exists(bundle))
-        {
-            backup = bundle + ".bak_" + DateTime.Now.ToString("yyyyMMddHHmmss");
-            log("Fazendo backup da versão atual…");
-            Directory.Move(bundle, backup);
-        }
-
         try
         {
-            log("Instalando a nova versão…");
-            Directory.CreateDirectory(plugins);
-            CopiarPasta(bundleOrigem, bundle);
-        }
-        catch
-        {
-            // restaura o backup
-            if (backup != null)
+            log("Extraindo o pacote…");
+            ZipFile.ExtractToDirectory(argoupd, dir, overwriteFiles: true);
+
+            var bundleOrigem = Path.Combine(dir, "ProjetoEletrico.bundle");
+            if (!Directory.Exists(bundleOrigem))
+                throw new InvalidOperationException("O pacote não contém a pasta ProjetoEletrico.bundle.");
+
+            var novaVerPath = Path.Combine(bundleOrigem, "version.json");
+            string novaVer = "(?)";
+            if (File.Exists(novaVerPath))
+                novaVer = JsonSerializer.Deserialize<VersionInfo>(File.ReadAllText(novaVerPath))?.Versao ?? "(?)";
+
+            // A pasta de instalação é lida uma vez, antes do backup: depois dele nenhum bundle existe
+            // e Paths responderia o padrão (Program Files).
+            var plugins = Paths.ApplicationPlugins;
+            var bundle = Path.Combine(plugins, Paths.BundleNome);
+            string? backup = null;
+            if (Directory.Exists(bundle))
             {
-                if (Directory.Exists(bundle)) Directory.Delete(bundle, recursive: true);
-                Directory.Move(backup, bundle);
-                log("Falha ao instalar — versão anterior restaurada.");
+                backup = bundle + ".bak_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+                log("Fazendo backup da versão atual…");
+                Directory.Move(bundle, backup);
             }
-            throw;
-        }
 
-        // sucesso: remove o backup
-        if (backup != null && Directory.Exists(backup))
+            try
+            {
+                log("Instalando a nova versão…");
+                Directory.CreateDirectory(plugins);
+                CopiarPasta(bundleOrigem, bundle);
+            }
+            catch
+            {
+                // restaura o backup
+                if (backup != null)
+                {
+                    if (Directory.Exists(bundle)) Directory.Delete(bundle, recursive: true);
+                    Directory.Move(backup, bundle);
+                    log("Falha ao instalar — versão anterior restaurada.");
+                }
+                throw;
+            }
+
+            // sucesso: remove o backup
+            if (backup != null && Directory.Exists(backup))
+            {
+                try { Directory.Delete(backup, recursive: true); } catch { /* fica — não é erro crítico */ }
+            }
+
+            log($"Atualizado para {novaVer}. Reinicie o AutoCAD.");
+            return novaVer;
+        }
+        finally
         {
-            try { Directory.Delete(backup, recursive: true); } catch { /* fica — não é erro crítico */ }
+            try { Directory.Delete(dir, recursive: true); } catch { }
         }
-
-        log($"Atualizado para {novaVer}. Reinicie o AutoCAD.");
-        return novaVer;
     }
 
     static void CopiarPasta(string origem, string destino)
