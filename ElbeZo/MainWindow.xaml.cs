@@ -101,7 +101,7 @@ public partial class MainWindow : Window
                 CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 7, 14, 7),
                 Margin = new Thickness(0, 0, 10, 0),
             };
-            var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var sp = new StackPanel { Orientation = Orientation.Horizontal };
             sp.Children.Add(new System.Windows.Shapes.Ellipse
             {
                 Width = 8, Height = 8, Margin = new Thickness(0, 0, 8, 0),
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
 
     // ---------------- Instalação ----------------
 
-    private async System.Threading.Tasks.Task Instalar()
+    private async Task Instalar()
     {
         // Targets are the checked years in map order, for example ["2025", "2026"].
         var alvos = _chkAlvos.Where(kv => kv.Value.IsChecked == true).Select(kv => kv.Key).ToArray();

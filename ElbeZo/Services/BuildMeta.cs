@@ -23,8 +23,7 @@ public class BuildMeta
         try
         {
             var asm = Assembly.GetExecutingAssembly();
-            var stream = asm.GetManifestResourceNames();
-            foreach (var r in stream)
+            foreach (var r in asm.GetManifestResourceNames())
             {
                 if (r.EndsWith("build.json", StringComparison.OrdinalIgnoreCase))
                 {

@@ -88,7 +88,7 @@ public static class InstallerUpdate
             try
             {
                 var txt = (await _http.GetStringAsync(baseUrl + arq)).Trim();
-                var m = System.Text.RegularExpressions.Regex.Match(txt, @"\d+\.\d+\.\d+");
+                var m = Regex.Match(txt, @"\d+\.\d+\.\d+");
                 if (m.Success) return (m.Value, null);
             }
             catch { }

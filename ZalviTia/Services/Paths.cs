@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.Json.Serialization;
 
 namespace ZalviTia.Services;
 
@@ -47,23 +48,23 @@ public static class Paths
 
 public class VersionInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("produto")] public string Produto { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("versao")] public string Versao { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("canal")] public string Canal { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("modoDemo")] public bool ModoDemo { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("dataExpiracao")] public string DataExpiracao { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("autocadAlvos")] public List<string> AutocadAlvos { get; set; } = new();
-    [System.Text.Json.Serialization.JsonPropertyName("sha256Dll")] public string Sha256Dll { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("urlUpdate")] public string UrlUpdate { get; set; } = "";
+    [JsonPropertyName("produto")] public string Produto { get; set; } = "";
+    [JsonPropertyName("versao")] public string Versao { get; set; } = "";
+    [JsonPropertyName("canal")] public string Canal { get; set; } = "";
+    [JsonPropertyName("modoDemo")] public bool ModoDemo { get; set; }
+    [JsonPropertyName("dataExpiracao")] public string DataExpiracao { get; set; } = "";
+    [JsonPropertyName("autocadAlvos")] public List<string> AutocadAlvos { get; set; } = new();
+    [JsonPropertyName("sha256Dll")] public string Sha256Dll { get; set; } = "";
+    [JsonPropertyName("urlUpdate")] public string UrlUpdate { get; set; } = "";
 }
 
 public class UpdateManifest
 {
-    [System.Text.Json.Serialization.JsonPropertyName("produto")] public string Produto { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("versao")] public string Versao { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("canal")] public string Canal { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("notas")] public string Notas { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("arquivoPacote")] public string ArquivoPacote { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("sha256Pacote")] public string Sha256Pacote { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("urlPacote")] public string UrlPacote { get; set; } = "";
+    [JsonPropertyName("produto")] public string Produto { get; set; } = "";
+    [JsonPropertyName("versao")] public string Versao { get; set; } = "";
+    [JsonPropertyName("canal")] public string Canal { get; set; } = "";
+    [JsonPropertyName("notas")] public string Notas { get; set; } = "";
+    [JsonPropertyName("arquivoPacote")] public string ArquivoPacote { get; set; } = "";
+    [JsonPropertyName("sha256Pacote")] public string Sha256Pacote { get; set; } = "";
+    [JsonPropertyName("urlPacote")] public string UrlPacote { get; set; } = "";
 }
