@@ -42,8 +42,7 @@ public static class Paths
     public static string EstadoTemp    => Path.Combine(Path.GetTempPath(), PastaMarca);
 
     /// <summary>Pasta de instalação do utilitário.</summary>
-    public static string PastaInstalacaoUtilitario =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), PastaMarca);
+    public static string PastaInstalacaoUtilitario => Path.Combine(ProgramFiles, PastaMarca);
 }
 
 public class VersionInfo

@@ -40,9 +40,9 @@ public static class Uninstaller
     /// </summary>
     public static void PurgarRastrosRuntime(Action<string> log)
     {
-        RemoverPasta(Path.Combine(Paths.ApplicationPluginsProgramFiles, "ProjetoEletrico.bundle"), "plugin (.bundle, Program Files)", log);
-        RemoverPasta(Path.Combine(Paths.ApplicationPluginsComum,        "ProjetoEletrico.bundle"), "plugin (.bundle, ProgramData legado)", log);
-        RemoverPasta(Path.Combine(Paths.ApplicationPluginsUsuario,      "ProjetoEletrico.bundle"), "plugin (.bundle, usuário)", log);
+        RemoverPasta(Path.Combine(Paths.ApplicationPluginsProgramFiles, Paths.BundleNome), "plugin (.bundle, Program Files)", log);
+        RemoverPasta(Path.Combine(Paths.ApplicationPluginsComum,        Paths.BundleNome), "plugin (.bundle, ProgramData legado)", log);
+        RemoverPasta(Path.Combine(Paths.ApplicationPluginsUsuario,      Paths.BundleNome), "plugin (.bundle, usuário)", log);
         RemoverChaveRegistro(Paths.RegistroPlugin, log);
         RemoverPasta(Paths.EstadoAppData, "preferências (%APPDATA%\\SolraLix)", log);
         RemoverPasta(Paths.EstadoTemp,    "logs (%TEMP%\\SolraLix)", log);

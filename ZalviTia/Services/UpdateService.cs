@@ -93,7 +93,7 @@ public static class UpdateService
             log("Extraindo o pacote…");
             ZipFile.ExtractToDirectory(argoupd, dir, overwriteFiles: true);
 
-            var bundleOrigem = Path.Combine(dir, "ProjetoEletrico.bundle");
+            var bundleOrigem = Path.Combine(dir, Paths.BundleNome);
             if (!Directory.Exists(bundleOrigem))
                 throw new InvalidOperationException("O pacote não contém a pasta ProjetoEletrico.bundle.");
 
